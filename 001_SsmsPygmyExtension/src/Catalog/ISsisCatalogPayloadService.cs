@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.VisualStudio.Shell;
 using Newtonsoft.Json.Linq;
 using SsmsPygmyExtension.Core.Abstractions;
-using SsmsPygmyExtension.Core.Extract;
 using SsmsPygmyExtension.Core.Models;
 using SsmsPygmyExtension.Interop;
 
