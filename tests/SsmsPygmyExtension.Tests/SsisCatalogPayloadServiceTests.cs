@@ -54,6 +54,16 @@ public sealed class SsisCatalogPayloadServiceTests : IDisposable
         public string? ConnectionString { get; set; }
     }
 
+    /// <summary>
+    /// A node collection with two indexers, both named Item.
+    /// </summary>
+    internal sealed class SsmsNodeCollection : System.Collections.Generic.List<SsmsNode>
+    {
+        public SsmsNode? this[string urnPath] => Find(node => node.UrnPath == urnPath);
+
+        public object? Hierarchy { get; set; }
+    }
+
     private SsmsNode Node(string urnPath) => new()
     {
         UrnPath = urnPath,
@@ -108,6 +118,10 @@ public sealed class SsisCatalogPayloadServiceTests : IDisposable
         var nested = new SsmsNode { Parent = new SsmsNode { Connection = new SsmsConnection { ConnectionString = "Server=deep;" } } };
         Assert.True(adapter.TryExtractConnectionString(nested, out var connectionString, out _));
         Assert.Equal("Server=deep;", connectionString);
+
+        var listed = new SsmsNode { Parent = new SsmsNodeCollection { Hierarchy = new SsmsConnection { ConnectionString = "Server=listed;" } } };
+        Assert.True(adapter.TryExtractConnectionString(listed, out connectionString, out _));
+        Assert.Equal("Server=listed;", connectionString);
 
         var first = new SsmsNode();
         first.Parent = new SsmsNode { Parent = first, Connection = new SsmsConnection() };

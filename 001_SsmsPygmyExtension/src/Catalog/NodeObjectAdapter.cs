@@ -202,9 +202,12 @@ public sealed class NodeObjectAdapter
 
     private static object? GetPropertyValue(object instance, string propertyName)
     {
-        var property = instance.GetType().GetProperty(
-            propertyName,
-            BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase);
+        // Several properties may share the name (overloaded indexers, or one hiding a base property
+        // of another type), so the first non-indexed one is taken, the most derived coming first.
+        var property = instance.GetType()
+            .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            .FirstOrDefault(candidate => string.Equals(candidate.Name, propertyName, StringComparison.OrdinalIgnoreCase)
+                                         && candidate.GetIndexParameters().Length == 0);
 
         if (property is null || !property.CanRead || property.GetIndexParameters().Length != 0)
         {
