@@ -33,6 +33,7 @@ public sealed class ObjectExplorerContextMenuController
     private TreeView? _treeView;
     private ContextMenuStrip? _currentContextMenu;
     private bool _isInitialized;
+    private bool _isLoading;
 
     public ObjectExplorerContextMenuController(
         AsyncPackage package,
@@ -216,7 +217,8 @@ public sealed class ObjectExplorerContextMenuController
             var menuItem = new ToolStripMenuItem(MenuItemText)
             {
                 Name = MenuItemName,
-                Tag = new MenuCommandState(nodeContext, selectedNode)
+                Tag = new MenuCommandState(nodeContext, selectedNode),
+                Enabled = !_isLoading
             };
 
             menuItem.Click += OnViewInPygmyMenuItemClick;
@@ -257,9 +259,11 @@ public sealed class ObjectExplorerContextMenuController
             return;
         }
 
-        // The item is disabled while loading so repeated clicks cannot start a second load; the
-        // finally block always restores it and the cursor.
+        // The item is disabled while loading, and items injected by later openings start disabled,
+        // so repeated clicks cannot start a second load; the finally block always restores it and
+        // the cursor.
         menuItem.Enabled = false;
+        _isLoading = true;
         Cursor.Current = Cursors.WaitCursor;
 
         try
@@ -283,6 +287,7 @@ public sealed class ObjectExplorerContextMenuController
         {
             Cursor.Current = Cursors.Default;
             menuItem.Enabled = true;
+            _isLoading = false;
         }
     }
 
