@@ -42,6 +42,12 @@ namespace SsmsPygmyExtension.Hosting
         /// </summary>
         private bool _webViewReady;
         private bool _isInitialized;
+        /// <summary>
+        /// The initialization in progress or done. A load that comes while another is still
+        /// initializing awaits the same one; one that failed is dropped so the next load runs it
+        /// again.
+        /// </summary>
+        private Task? _initializationTask;
         private int _snapshotSequence;
 
         public PygmyViewerControl()
@@ -78,7 +84,17 @@ namespace SsmsPygmyExtension.Hosting
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             _pendingRequest = request ?? throw new ArgumentNullException(nameof(request));
-            await EnsureInitializedAsync(cancellationToken);
+            var initializationTask = _initializationTask ??= EnsureInitializedAsync(cancellationToken);
+            try
+            {
+                await initializationTask;
+            }
+            catch when (ReferenceEquals(_initializationTask, initializationTask))
+            {
+                _initializationTask = null;
+                throw;
+            }
+
             TrySendPendingRequest();
         }
 
@@ -95,7 +111,9 @@ namespace SsmsPygmyExtension.Hosting
             }
 
             // Subscribed before EnsureCoreWebView2Async so a failed initialization is reported to
-            // the user.
+            // the user. Unsubscribing first keeps it attached once when a failed initialization is
+            // run again.
+            _webView.CoreWebView2InitializationCompleted -= OnCoreWebView2InitializationCompleted;
             _webView.CoreWebView2InitializationCompleted += OnCoreWebView2InitializationCompleted;
 
             // The folder name includes the process id, so each SSMS process gets its own WebView2
