@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 port="${1:-14330}"
 
-node 001_SsmsPygmyExtension/scripts/prepare-webview.mjs
+node SsmsPygmyExtension/scripts/prepare-webview.mjs
 dotnet build example/Example.csproj
 dotnet build stubs/SsisDb/SsisDb.csproj
 
