@@ -1,8 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.VisualStudio.Shell;
-using Newtonsoft.Json.Linq;
-using SsmsPygmyExtension.Core.Abstractions;
 using SsmsPygmyExtension.Core.Models;
 using SsmsPygmyExtension.Interop;
 
