@@ -49,9 +49,8 @@ public sealed class CatalogPayloadOrchestrator
                 $"catalog.get_project returned an empty payload for '{context.FolderName}/{context.ProjectName}'.");
         }
 
-        var fileName = context.ProjectName + ".ispac";
         return new CatalogPayloadResult(
-            fileName: fileName,
+            fileName: context.ProjectName + ".ispac",
             projectPayload: projectPayload,
             preferredPackageEntryPath: null,
             restrictToPreferredPackage: false);

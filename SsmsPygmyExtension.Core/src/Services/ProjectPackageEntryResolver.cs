@@ -103,8 +103,7 @@ public sealed class ProjectPackageEntryResolver : IProjectPackageEntryResolver
         using (var ms = new MemoryStream())
         {
             stream.CopyTo(ms);
-            var actualBytes = ms.ToArray();
-            return actualBytes.SequenceEqual(expectedPayload);
+            return ms.ToArray().SequenceEqual(expectedPayload);
         }
     }
 

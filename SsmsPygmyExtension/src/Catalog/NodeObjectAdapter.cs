@@ -209,7 +209,7 @@ public sealed class NodeObjectAdapter
             .FirstOrDefault(candidate => string.Equals(candidate.Name, propertyName, StringComparison.OrdinalIgnoreCase)
                                          && candidate.GetIndexParameters().Length == 0);
 
-        if (property is null || !property.CanRead || property.GetIndexParameters().Length != 0)
+        if (property is null || !property.CanRead)
         {
             return null;
         }
