@@ -100,7 +100,7 @@ SELECT @result;";
         /// <summary>
         /// Never returns null: an empty or missing result throws instead.
         /// </summary>
-        public async Task<byte[]?> GetProjectPayloadAsync(
+        public async Task<byte[]> GetProjectPayloadAsync(
             SsisCatalogNodeContext context,
             CancellationToken cancellationToken)
         {
